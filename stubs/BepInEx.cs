@@ -33,14 +33,8 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        // Nothing checks dependencies here: the host loads the plug-ins itself.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
@@ -72,11 +66,12 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> written = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         private readonly BepInPlugin owner;
+        private readonly string path;
 
         /// <summary>Reads the values the user left in the file, if there is one.</summary>
         public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
-            ConfigFilePath = configPath;
+            path = configPath;
             owner = ownerMetadata;
             if (!File.Exists(configPath)) return;
             string section = "";
@@ -88,8 +83,6 @@ namespace BepInEx.Configuration
                 else if (!line.StartsWith("#") && eq > 0) written[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -125,8 +118,8 @@ namespace BepInEx.Configuration
                     text.AppendLine(e.Key + " = " + ConfigEntryBase.ToText(e.BoxedValue));
                 }
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllText(ConfigFilePath, text.ToString());
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text.ToString());
         }
     }
 

@@ -186,8 +186,6 @@ namespace UnityEngine
         public static implicit operator N.Vector3(Vector3 v) => new N.Vector3(v.x, v.y, v.z);
         public static implicit operator Vector3(N.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
 
-        public override string ToString() => ToString("F2");
-
         public string ToString(string format) =>
             "(" + string.Join(", ", new[] { x, y, z }.Select(c => c.ToString(format, CultureInfo.InvariantCulture))) + ")";
     }
@@ -324,10 +322,9 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         private readonly HashSet<string> keywords = new HashSet<string>();
-        public Shader shader;
         public int renderQueue = 2000;
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
         public void SetColor(string property, Color value) => properties[property] = value;
         public void SetTexture(string property, Texture value) => properties[property] = value;

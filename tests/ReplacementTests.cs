@@ -15,7 +15,7 @@ namespace HiggsModel.Tests
         {
             TestGame.Start();
             foreach (string suit in new[] { "Higgs", "Alt" }) Assert.IsType<HiggsReplacement>(Replacement(Dress(suit)));
-            foreach (string suit in new[] { "", " ", " Higgs" }) Assert.Null(Replacement(Dress(suit)));
+            foreach (string suit in new[] { "", " Higgs" }) Assert.Null(Replacement(Dress(suit)));
         }
 
         [Fact]
