@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Logging;
 using ModelReplacement;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -24,7 +23,7 @@ namespace HiggsModel
         internal static string Directory;
         private static GameObject template;
         private static SkinnedMeshRenderer body;
-        private static ModelReplacement.AvatarBodyUpdater.OffsetBuilder offsets;
+        private static AvatarBodyUpdater.OffsetBuilder offsets;
         private static Quaternion hipsRest = Quaternion.identity;
         private static Bounds meshBounds;
 
@@ -336,7 +335,7 @@ namespace HiggsModel
             var holder = new GameObject("ItemHolder");
             holder.transform.SetParent(byName["RightHand"], false);
 
-            offsets = root.AddComponent<ModelReplacement.AvatarBodyUpdater.OffsetBuilder>();
+            offsets = root.AddComponent<AvatarBodyUpdater.OffsetBuilder>();
             offsets.itemHolder = holder;
 
             int driven = 0;

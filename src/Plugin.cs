@@ -137,7 +137,7 @@ namespace HiggsModel
         private static bool apiScaleUnusable;
         private bool scaleReported;
 
-        protected override UnityEngine.GameObject LoadAssetsAndReturnModel()
+        protected override GameObject LoadAssetsAndReturnModel()
         {
             return HiggsAssets.GetTemplate(controller);
         }
@@ -156,7 +156,7 @@ namespace HiggsModel
             }
         }
 
-        private void EnforceScale(UnityEngine.GameObject model)
+        private void EnforceScale(GameObject model)
         {
             if (model == null) return;
             float scale = HiggsAssets.GetScale(controller);
