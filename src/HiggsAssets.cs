@@ -434,8 +434,8 @@ namespace HiggsModel
                 m.SetFloat("_CullModeForward", 0f);
                 m.EnableKeyword("_ALPHATEST_ON");
                 m.EnableKeyword("_DOUBLESIDED_ON");
-                // 2450 is the alpha-test queue, drawn after opaque geometry.
-                m.renderQueue = 2450;
+                // the alpha-test queue, drawn after opaque geometry
+                m.renderQueue = (int)RenderQueue.AlphaTest;
             }
 
             // Validation may throw on a missing or changed HDRP API; the hand-set keywords above

@@ -322,7 +322,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         private readonly HashSet<string> keywords = new HashSet<string>();
-        public int renderQueue = 2000;
+        public int renderQueue = (int)RenderQueue.Geometry;
 
         public Material(Shader shader) { }
 
@@ -515,6 +515,8 @@ namespace UnityEngine.SceneManagement
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
+
+    public enum RenderQueue { Geometry = 2000, AlphaTest = 2450 }
 
     public abstract class RenderPipelineAsset : Object { }
 
