@@ -404,8 +404,8 @@ namespace HiggsModel
             if (agm != null)
             {
                 Color32[] c = agm.GetPixels32();
-                // Source R is occlusion, G metallic... no: the channels map B to metallic, R to
-                // occlusion and G to smoothness, with the detail mask in blue left at 0.
+                // Source B is metallic, R occlusion and G smoothness; the detail mask in blue is
+                // left at 0.
                 for (int i = 0; i < c.Length; i++) c[i] = new Color32(c[i].b, c[i].r, 0, c[i].g);
                 Texture2D mask = FromPixels(agm, c, "higgs_" + set + "_mask");
                 m.SetTexture("_MaskMap", mask);
