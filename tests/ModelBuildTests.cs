@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Xunit;
 
 namespace HiggsModel.Tests
@@ -46,7 +45,7 @@ namespace HiggsModel.Tests
             Assert.False(suit.IsKeywordEnabled("_ALPHATEST_ON"));
             Assert.Equal(1f, visor.GetFloat("_AlphaCutoffEnable"));
             Assert.True(visor.IsKeywordEnabled("_ALPHATEST_ON") && visor.IsKeywordEnabled("_DOUBLESIDED_ON"));
-            Assert.Equal((int)RenderQueue.AlphaTest, visor.renderQueue);
+            Assert.Equal(2450, visor.renderQueue);
 
             // Normal (110, 140, 240): x to alpha, y to green. AGM (250, 90, 20): metallic, occlusion, 0, smoothness.
             Assert.Equal(new Color32(255, 140, 255, 110), Pixel(suit, "_NormalMap"));
